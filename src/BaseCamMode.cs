@@ -1,5 +1,4 @@
 using HarmonyLib;
-using HarmonyLib.Tools;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
