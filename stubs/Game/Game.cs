@@ -240,6 +240,7 @@ public class World
             {
                 var section = Part("Section " + x + "," + z, null, new Vector3(x * 64f, 48f, z * 64f));
                 section.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(16f, 32f, 16f)) };
+                section.AddComponent<BoxCollider>().size = new Vector3(16f, 32f, 16f);
                 occlusion.Add(section.AddComponent<MeshRenderer>(), new Vector3(16f, 32f, 16f));
             }
         for (int i = 0; i < 4; i++)
