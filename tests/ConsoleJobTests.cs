@@ -89,7 +89,7 @@ namespace BaseCam.Tests
             foreach (string bad in new[] { "1,5", "NaN", "Infinity" }) Assert.Equal("Use finite numbers with decimal point.", Say("bc move " + bad + " 40 0"));
             Assert.Equal("Rotation set.", Say("bc rotate 90 120"));
             Assert.Equal("FOV set.", Say("bc fov 150"));
-            Frames(3);
+            Run(0.15);
             Assert.Equal(100f, RenderCamera.fieldOfView);
             Assert.Equal(89f, RenderCamera.transform.eulerAngles.x, 2);
             Assert.Equal(90f, RenderCamera.transform.eulerAngles.y, 2);

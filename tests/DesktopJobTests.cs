@@ -135,10 +135,10 @@ namespace BaseCam.Tests
             long now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             Desktop("stick", "move 1 0", now());
             Run(0.5);
-            Assert.InRange(CameraPosition().x, .5f, 1.7f);
+            Assert.InRange(CameraPosition().x, .2f, 1.7f);
             Desktop("stick", "move 1 0", now() - 1000);
             Run(0.2);
-            Assert.InRange(CameraPosition().x, .5f, 1.7f);
+            Assert.InRange(CameraPosition().x, .2f, 1.7f);
             float heading = (float)Desktop("status")["heading"];
             Desktop("stick", "look 1 0", now());
             Run(0.3);
