@@ -153,6 +153,18 @@ namespace BaseCam.Tests
             Run(0.4);
             Assert.Equal(40f, map.transform.position.x, 2);
             Assert.Equal(-20f, map.transform.position.z, 2);
+
+            // A failure inside the minimap turns only the minimap off, for this controller's life.
+            Camera.onPreRender = camera => { if (camera == map) throw new InvalidOperationException("minimap broken"); };
+            Run(0.4);
+            Camera.onPreRender = null;
+            Assert.True(widget == null && map == null);
+            Fresh("aftermap");
+            Run(0.2);
+            Assert.Matches("enabled=True, .*rendered=[1-9]", Say("bc status"));
+            GameManager.StartWorld(null);
+            Frames(2);
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<UITexture>());
         }
     }
 }
