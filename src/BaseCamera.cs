@@ -736,7 +736,7 @@ namespace Zenvitia.BaseCam
             if (File.Exists(output)) File.Replace(staging, output, null);
             else File.Move(staging, output);
         }
-        private static float RemoteTravelRadius(int dimension)
+        internal static float RemoteTravelRadius(int dimension)
         {
             // Dimension 2 gives 14 m, 3 gives 30 m and 4 gives 46 m.
             return (dimension - 1) * 16f - 2f;

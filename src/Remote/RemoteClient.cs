@@ -46,12 +46,11 @@ namespace Zenvitia.BaseCam.Remote
         }
 
         /// <summary>
-        /// The travel radius of a remote area: (dimension - 1) * 16 - 2 m horizontally, 46 m for
-        /// dimension 4.
+        /// Horizontally within the travel radius of a remote area of that dimension (46 m for 4).
         /// </summary>
         public static bool CrossingInRange(Vector3 camera, Vector3 crossing, int dimension)
         {
-            return new Vector2(camera.x - crossing.x, camera.z - crossing.z).magnitude <= (dimension - 1) * 16f - 2f;
+            return new Vector2(camera.x - crossing.x, camera.z - crossing.z).magnitude <= BaseCamera.RemoteTravelRadius(dimension);
         }
 
         public static void Start(Vector3 anchor, int dimension)
