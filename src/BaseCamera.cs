@@ -385,7 +385,7 @@ namespace Zenvitia.BaseCam
                     if (args[1] != "on") throw new ArgumentException("bc remote on [2..4] | off");
                     // Without a third argument the dimension stays 3, a travel radius of 30 m. The
                     // existing horizontal view offset must already fit inside it.
-                    int dim = 3; if (args.Count > 2 && !int.TryParse(args[2], out dim)) throw new ArgumentException("Dimension must be 2..4.");
+                    int dim = 3; if (args.Count > 2 && (!int.TryParse(args[2], out dim) || dim < 2 || dim > 4)) throw new ArgumentException("Dimension must be 2..4.");
                     if (new Vector2(viewOffset.x, viewOffset.z).magnitude > RemoteTravelRadius(dim) + .001f)
                         throw new ArgumentException("Der Bildausschnitt liegt außerhalb des gewählten Fernbereichs.");
                     orbit = false;
