@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace Zenvitia.BaseCam.Remote
@@ -55,7 +54,6 @@ namespace Zenvitia.BaseCam.Remote
 
         public static void Start(Vector3 anchor, int dimension)
         {
-            if (dimension < 2 || dimension > 4) throw new ArgumentException("Dimension must be 2..4.");
             RemoteClient.anchor = anchor;
             Pending = true; Confirmed = false; Dimension = 0; refusal = null;
             Send(NetPackageBaseCamRemote.Request(++request, anchor, dimension));
