@@ -12,7 +12,7 @@ namespace Zenvitia.BaseCam
         public int schemaVersion = 1;
         public int width = 1920;
         public int height = 1080;
-        public int fps = 30;
+        public int fps = CameraFps;
         public float maxDistance = 100f;
         public string filter = "normal";
         public List<Preset> presets = new List<Preset>();

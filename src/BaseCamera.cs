@@ -262,7 +262,7 @@ namespace Zenvitia.BaseCam
                     // A missing file starts from defaults. A file holding JSON null yields null
                     // settings, which Validate rejects.
                     settings=File.Exists(path)?JsonConvert.DeserializeObject<Settings>(File.ReadAllText(path),new ProfileVectorConverter()):new Settings();
-                    if(settings?.fps==60)settings.fps=30; // first tested camera frame-cost target
+                    if(settings?.fps==60)settings.fps=Settings.CameraFps; // first tested camera frame-cost target
                     // On validation failure the previous settings come back and profilePath keeps
                     // pointing to the previous file.
                     try{Validate();}catch{settings=old;throw;}
@@ -651,7 +651,7 @@ namespace Zenvitia.BaseCam
             // rate.
             if (settings == null || settings.schemaVersion != 1 ||
                 !ValidSize(settings.width, settings.height) ||
-                settings.fps != 30 || float.IsNaN(settings.maxDistance) ||
+                settings.fps != Settings.CameraFps || float.IsNaN(settings.maxDistance) ||
                 float.IsInfinity(settings.maxDistance) ||
                 settings.maxDistance < 10f || settings.maxDistance > 100f)
                 throw new ArgumentException(
