@@ -240,10 +240,11 @@ namespace Zenvitia.BaseCam
             {
                 // Render the shadow-map culling volume through the nearest
                 // cascade. The camera frustum remains the configured far plane.
-                if (priorShadowDistance > 36f) QualitySettings.shadowDistance = 36f;
+                if (priorShadowDistance > WorldRenderScope.ShadowLimit)
+                    QualitySettings.shadowDistance = WorldRenderScope.ShadowLimit;
                 CameraLighting.Render(camera, world, renderPosition);
             }
-            finally { if (priorShadowDistance > 36f) QualitySettings.shadowDistance = priorShadowDistance; }
+            finally { if (priorShadowDistance > WorldRenderScope.ShadowLimit) QualitySettings.shadowDistance = priorShadowDistance; }
             if (FrameSample.Active) FrameSample.ViewEnd();
         }
 
