@@ -37,7 +37,7 @@ namespace Zenvitia.BaseCam
                 // The session string lets the panel open the same names.
                 string name = "Local\\ZenvitiaBaseCamPreview_" + session;
                 gate = new Mutex(false, name + "_lock");
-                map = MemoryMappedFile.CreateOrOpen(name, 8 + pixels.Length);
+                map = MemoryMappedFile.CreateOrOpen(name, DataOffset + pixels.Length);
                 view = map.CreateViewAccessor();
                 thumbnail = new RenderTexture(Width, Height, 0, RenderTextureFormat.ARGB32);
                 if (!SystemInfo.supportsAsyncGPUReadback || !thumbnail.Create())
