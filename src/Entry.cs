@@ -12,7 +12,7 @@ namespace Zenvitia.BaseCam
         {
             // On a dedicated server, or if patching fails, it returns early. Initialized then
             // stays false and no event handlers are registered.
-            if (GameManager.IsDedicatedServer || !Zenvitia.BaseCam.Remote.Compatibility.TryPatch("zenvitia.basecam.localconsole", typeof(Entry).Assembly)) return;
+            if (GameManager.IsDedicatedServer || !Remote.Compatibility.TryPatch("zenvitia.basecam.localconsole", typeof(Entry).Assembly)) return;
 
             Folder = mod.Path;
             Initialized = true;
