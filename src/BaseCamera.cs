@@ -53,11 +53,11 @@ namespace Zenvitia.BaseCam
         public static bool EnsureReady()
         {
             if (!Entry.Initialized) return false;
-            World armed = GameManager.Instance != null ? GameManager.Instance.World : null;
-            if (armed == null || armed.GetPrimaryPlayer() == null) return false;
+            World loaded = GameManager.Instance != null ? GameManager.Instance.World : null;
+            if (loaded == null || loaded.GetPrimaryPlayer() == null) return false;
             // A controller bound to a previous world is disabled and destroyed before a new one is
             // created.
-            if (Active != null && Active.world != armed)
+            if (Active != null && Active.world != loaded)
             {
                 Active.Disable();
                 UnityEngine.Object.Destroy(Active.gameObject);
